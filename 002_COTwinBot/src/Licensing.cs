@@ -9,7 +9,7 @@ namespace COTwinBot
 
     public sealed class Licensing : IDisposable
     {
-        public const string BaseUrl = "https://licensing.example/api/v1";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("COTWINBOT_API_URL") ?? "https://licensing.example/api/v1";
         private readonly HttpClient http;
         private readonly IClock clock;
         private readonly Dictionary<string, object> credentials;
