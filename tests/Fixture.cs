@@ -8,6 +8,8 @@ using System.Threading;
 using System.Threading.Tasks;
 
 namespace COTwinBot.Tests {
+    sealed class Clock : IClock { public double Seconds { get; set; } }
+
     sealed class Temp : IDisposable {
         public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cotwinbot-" + Guid.NewGuid().ToString("N"));
         public Temp() { Directory.CreateDirectory(Path); }
@@ -34,23 +36,23 @@ namespace COTwinBot.Tests {
         public int Count(string prefix) { lock (Requests) return Requests.FindAll(r => r.StartsWith(prefix, StringComparison.Ordinal)).Count; }
 
         /// <summary>
-        /// A session answer for the credentials: lasting `seconds`, with the licence's own expiry.
+        /// A session answer lasting `seconds` by the server's clock; the licence itself does not expire.
         /// </summary>
-        public static HttpResponseMessage Session(Dictionary<string, object> credentials, double seconds = 600, object expiresAt = null) {
+        public static Dictionary<string, object> Session(double seconds = 600) {
             var now = DateTimeOffset.UtcNow;
-            return Reply(200, new Dictionary<string, object> {
+            return new Dictionary<string, object> {
                 { "product_slug", "auto-conquer" }, { "activation_id", Guid.NewGuid().ToString() }, { "session_token", "token-" + Guid.NewGuid().ToString("N") },
                 { "server_time", now.ToString("yyyy-MM-ddTHH:mm:ssZ") }, { "session_expires_at", now.AddSeconds(seconds).ToString("yyyy-MM-ddTHH:mm:ssZ") },
-                { "expires_at", expiresAt }, { "heartbeat_interval_seconds", 120 } });
+                { "expires_at", null }, { "heartbeat_interval_seconds", 120 } };
         }
 
         /// <summary>
         /// A Licensing with an open session, as the launcher has once the licence is validated.
         /// </summary>
-        public Licensing Open(out Dictionary<string, object> credentials) {
-            var held = credentials = new Dictionary<string, object> { { "installation_id", Guid.NewGuid().ToString() }, { "activation_secret", "secret" } };
-            if (!Routes.ContainsKey("/sessions")) Routes["/sessions"] = request => Session(held);
-            var license = new Licensing(credentials, this);
+        public Licensing Open(out Dictionary<string, object> credentials, IClock clock = null) {
+            credentials = new Dictionary<string, object> { { "installation_id", Guid.NewGuid().ToString() }, { "activation_secret", "secret" } };
+            if (!Routes.ContainsKey("/sessions")) Routes["/sessions"] = request => Reply(200, Session());
+            var license = new Licensing(credentials, this, clock);
             license.Open();
             return license;
         }
