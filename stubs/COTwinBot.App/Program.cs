@@ -17,7 +17,8 @@ static class App {
         var secrets = LocalClient.FetchSecrets(context);
         using (var client = new LocalClient(context, "ui")) {
             client.Status("startup_ready");
-            Console.WriteLine("app: state_root=" + stateRoot + " no_reader=" + noReader + " client_build=" + secrets["client_build"] + " payload_key_bytes=" + ((byte[])secrets["payload_key"]).Length + " authorized=" + client.Authorized + " license_seconds=" + client.LicenseRemainingSeconds);
+            string granted = "app_granted no_reader=" + noReader + " client_build=" + secrets["client_build"] + " payload_key_bytes=" + ((byte[])secrets["payload_key"]).Length + " authorized=" + client.Authorized + " license_seconds=" + client.LicenseRemainingSeconds;
+            Console.WriteLine(granted); ProcessDiagnostics.Write(stateRoot, "ui", granted);
             string limit = Environment.GetEnvironmentVariable("COTWINBOT_APP_SECONDS");
             var clock = System.Diagnostics.Stopwatch.StartNew();
             while (client.Authorized) {
