@@ -40,6 +40,11 @@ namespace COTwinBot.Tests {
                 string zip = publisher.Zip(temp.Path, "2.0.0-rc.1"), home = Path.Combine(temp.Path, "home"), staging = Path.Combine(home, "staging", "run");
                 var envelope = publisher.Sign(zip, "2.0.0-rc.1", artifact => artifact.Remove("signing_key_id"));
                 Directory.CreateDirectory(staging);
+                using (var license = api.Open(out _)) {
+                    // Through the launcher's own key, as `--seed ZIP ENVELOPE` runs, the envelope is refused.
+                    string path = temp.File("envelope.json", Json.Encode(envelope));
+                    Assert.Equal("Invalid Ed25519 signature.", Assert.Throws<InvalidDataException>(() => Publisher.Call("RunAuthorized", home, zip, path, false, "stable", license)).Message);
+                }
                 using (var license = api.Open(out _)) Publisher.Call("Prepare", home, staging, zip, Trusted(publisher, envelope, "2.0.0-rc.1", true), license);
                 Assert.True(File.Exists(Path.Combine(home, "versions/2.0.0-rc.1/payload.bin")));
             }

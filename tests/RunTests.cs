@@ -11,7 +11,7 @@ namespace COTwinBot.Tests {
         static string Run(Temp temp, bool noReader, bool broken) {
             var publisher = new Publisher(); var api = new Api(); publisher.Serve(api);
             api.Routes["/releases/latest"] = request => Api.Reply(200, new { update_available = false, update_required = false, latest_version = (string)null });
-            string home = Path.Combine(temp.Path, "home");
+            string home = Path.Combine(temp.Path, "bot home");
             publisher.Lay(Path.Combine(home, "versions/1.0.0"), "1.0.0");
             publisher.Lay(Path.Combine(home, "versions/1.1.0"), "1.1.0");
             File.AppendAllText(Path.Combine(home, "versions/1.1.0/payload.bin"), "!");
