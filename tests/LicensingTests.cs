@@ -75,6 +75,8 @@ namespace COTwinBot.Tests {
                 Assert.Null(license.Failure);
                 Assert.True(Assert.Throws<ServiceError>(() => license.Authorized("/blocked")).Permanent);
                 Assert.Equal(0, license.Deadline.Remaining);
+                // The heartbeat notices the revoked deadline within 200 ms; the reason stays.
+                System.Threading.Thread.Sleep(500);
                 Assert.Contains("License blocked by administrator.", license.Failure);
                 Assert.Equal("SESSION_EXPIRED", Assert.Throws<ServiceError>(() => license.Authorized("/limited")).Code);
             }

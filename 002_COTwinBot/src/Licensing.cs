@@ -196,7 +196,7 @@ namespace COTwinBot
                     {
                         if (Deadline.Remaining <= 0)
                         {
-                            Failure = "Online session expired.";
+                            Failure = Failure ?? "Online session expired.";
                             Deadline.Revoke();
                             return;
                         }
