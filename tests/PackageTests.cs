@@ -18,11 +18,14 @@ namespace COTwinBot.Tests {
                 string zip = publisher.Zip(temp.Path, "1.2.0"); byte[] bytes = File.ReadAllBytes(zip);
                 var artifact = Trusted(publisher, publisher.Sign(zip, "1.2.0"), "1.2.0");
                 api.Routes["/artifacts/" + artifact.Id + "/download"] = request => Api.Reply(200, new { url = "https://downloads.test/p.zip", size_bytes = bytes.Length, expires_in_seconds = 60 });
-                files.Routes["https://downloads.test/p.zip"] = request => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) };
+                int served = 0; byte[] damaged = bytes.Select((b, i) => i == 100 ? (byte)(b ^ 1) : b).ToArray();
+                files.Routes["https://downloads.test/p.zip"] = request => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(served++ == 0 ? damaged : bytes) };
                 string home = Path.Combine(temp.Path, "home"), staging = Path.Combine(home, "staging", "run"), download = Path.Combine(staging, artifact.FileName);
                 Directory.CreateDirectory(staging);
                 using (var license = api.Open(out _)) {
                     var progress = new List<int>();
+                    // A damaged download fails; "Check for updates" then downloads again to the same path.
+                    Assert.Equal("Download integrity check failed.", Assert.Throws<InvalidDataException>(() => Packages.Download(license, artifact, download, () => files)).Message);
                     Packages.Download(license, artifact, download, () => files, progress.Add);
                     Assert.Equal(100, progress.Last());
                     Assert.Equal(new Dictionary<string, object> { { "platform", "windows" }, { "architecture", "x86_64" }, { "launcher_protocol", SupervisorProgram.LauncherProtocol } }, Json.Object(api.Bodies[api.Requests.FindIndex(r => r.StartsWith("POST /artifacts/"))]));

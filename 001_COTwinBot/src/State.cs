@@ -30,7 +30,7 @@ namespace COTwinBot {
   public LocalClient(string context, string role) {
    if (String.IsNullOrEmpty(context)) throw new UnauthorizedAccessException("Open the CO TwinBot launcher to validate your license.");
    var values = Store.Unprotect(context); pipe = Json.Str(values, "pipe"); run = Json.Str(values, "run"); capability = Json.Str(values, "capability"); this.role = role;
-   // The state folder is the grandparent of the context file's folder.
+   // The state folder is the parent of the context file's folder.
    state = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(context)));
    ProcessDiagnostics.Write(state, role, "local_client_start pid=" + Process.GetCurrentProcess().Id + " x64=" + Environment.Is64BitProcess + " clr=" + Environment.Version);
    // The first poll runs synchronously so construction fails unless the supervisor grants a lease

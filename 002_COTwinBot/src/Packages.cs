@@ -91,7 +91,7 @@ public static class Packages {
           // checked.
           if (http.Content.Headers.ContentLength.HasValue && http.Content.Headers.ContentLength.Value != artifact.Size) throw new InvalidDataException("HTTP size mismatch.");
           using (var source = http.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
-          using (var target = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+          using (var target = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None))
           using (var sha = SHA256.Create()) {
             var buf = new byte[131072]; long total = 0; int last = -1;
             while (true) {

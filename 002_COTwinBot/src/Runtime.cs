@@ -80,7 +80,7 @@ namespace COTwinBot {
             files.AddRange(entry.GetReferencedAssemblies().Select(name => name.Name+".dll"));
             foreach (string file in files) if (File.Exists(Path.Combine(own,file))) Store.CopyAtomic(Path.Combine(own,file),Path.Combine(launcher,file));
             string arguments="--original-root "+Store.Quote(own)+String.Concat(args.Select(arg => " "+Store.Quote(arg)));
-            using (Process.Start(new ProcessStartInfo(Path.Combine(launcher,exe),arguments) { UseShellExecute=false, WorkingDirectory=launcher })) { }
+            using (Process.Start(new ProcessStartInfo(Path.Combine(launcher,exe),arguments) { UseShellExecute=false })) { }
             return true;
         }
 
