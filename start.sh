@@ -16,5 +16,5 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 trap 'kill $pids 2>/dev/null' EXIT
 export COTWINBOT_API_URL=http://127.0.0.1:$port MONO_IOMAP=all
-mono "$root/002_COTwinBot/bin/Release/net48/COTwinBot.exe" "$@"
+mono "$root/COTwinBot/bin/Release/net48/COTwinBot.exe" "$@"
 while pgrep -f 'COTwinBot/launcher/COTwinBot.exe' >/dev/null; do sleep 1; done
