@@ -8,7 +8,6 @@ using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using COTwinBot;
 
 namespace COTwinBot {
  public sealed class LocalClient : IDisposable {
@@ -66,7 +65,7 @@ namespace COTwinBot {
     string current; double now, gap;
     lock (sync) {
      if (disposed) return;
-     TimeSpan elapsed = clock.Elapsed; now = elapsed.TotalSeconds; current = status; gap = now - lastPoll; lastPoll = now;
+     now = clock.Elapsed.TotalSeconds; current = status; gap = now - lastPoll; lastPoll = now;
      // revokedAt keeps the first revocation time, so the exit countdown is never restarted.
      if (!revoked && deadline > 0 && now >= deadline) { revoked = true; if (revokedAt == 0) revokedAt = now; ProcessDiagnostics.Write(state, role, "lease_expired last_success_ms=" + (long)((now - lastSuccess) * 1000) + " poll_gap_ms=" + (long)(gap * 1000) + " failures=" + failures); }
      if (revoked) {
@@ -110,7 +109,7 @@ namespace COTwinBot {
    foreach (string item in new[] {"config/bot-settings.json", "outputs/bot-settings.json", "data/captures", "outputs/captures", "logs"}) {
     // Legacy outputs/ paths map to their new folders, while the backup keeps the source layout.
     string from = Path.Combine(source, item); string target = item == "outputs/bot-settings.json" ? "config/bot-settings.json" : item == "outputs/captures" ? "data/captures" : item; string to = Path.Combine(state, target);
-    if (File.Exists(from)) CopyMissing(from, to, Path.Combine(backup, item)); else if (Directory.Exists(from)) Tree(from, to, Path.Combine(backup, item));
+    if (File.Exists(from)) CopyMissing(from, to, Path.Combine(backup, item)); else if (Directory.Exists(from)) CopyMissingTree(from, to, Path.Combine(backup, item));
    }
    // The marker is written only after every item is copied. A failure leaves no marker, and the
    // rerun only fills in missing files.
@@ -124,7 +123,7 @@ namespace COTwinBot {
     foreach (string item in new[] {"installation.bin", "config", "data/captures"}) {
      string from = Path.Combine(source, item); string to = Path.Combine(state, item);
      if (File.Exists(from)) CopyMissing(from, to, Path.Combine(backup, item));
-     else if (Directory.Exists(from)) Tree(from, to, Path.Combine(backup, item));
+     else if (Directory.Exists(from)) CopyMissingTree(from, to, Path.Combine(backup, item));
     }
     adopted = File.Exists(Path.Combine(state, "installation.bin"));
    }
@@ -138,7 +137,7 @@ namespace COTwinBot {
   /// <summary>
   /// The link check repeats at every directory level of the tree.
   /// </summary>
-  static void Tree(string source, string to, string backup) { if ((File.GetAttributes(source) & FileAttributes.ReparsePoint) != 0) throw new IOException("Migration rejected a link."); foreach (string file in Directory.GetFiles(source)) CopyMissing(file, Path.Combine(to, Path.GetFileName(file)), Path.Combine(backup, Path.GetFileName(file))); foreach (string child in Directory.GetDirectories(source)) Tree(child, Path.Combine(to, Path.GetFileName(child)), Path.Combine(backup, Path.GetFileName(child))); }
+  static void CopyMissingTree(string source, string to, string backup) { if ((File.GetAttributes(source) & FileAttributes.ReparsePoint) != 0) throw new IOException("Migration rejected a link."); foreach (string file in Directory.GetFiles(source)) CopyMissing(file, Path.Combine(to, Path.GetFileName(file)), Path.Combine(backup, Path.GetFileName(file))); foreach (string child in Directory.GetDirectories(source)) CopyMissingTree(child, Path.Combine(to, Path.GetFileName(child)), Path.Combine(backup, Path.GetFileName(child))); }
   public static Dictionary<string,object> Credentials(string state) {
    string path = Path.Combine(state, "installation.bin"); Dictionary<string,object> values;
    if (File.Exists(path)) values = Store.Unprotect(path);
