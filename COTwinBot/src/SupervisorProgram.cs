@@ -55,7 +55,7 @@ namespace COTwinBot {
         }
 
         static bool AwaitStartup(Process child, LocalServer server, Licensing license) {
-            var watch=System.Diagnostics.Stopwatch.StartNew();
+            var watch=Stopwatch.StartNew();
             // This 45-second limit is the one named in the startup_timeout detail.
             while (watch.Elapsed.TotalSeconds<45) {
                 // Expiry is checked before readiness, so an expired session throws even if startup
@@ -274,12 +274,11 @@ namespace COTwinBot {
         }
 
         static void RunPayload(string home, string selected, string previous, string minimum, bool noReader, Licensing license) {
-            bool firstAttempt=false;
+            bool fellBack=false;
             string stateRoot=Path.Combine(home,"state");
             while (true) {
                 // A fresh server is created per attempt, so a fallback starts with clean state.
-                string logStateRoot=Path.Combine(home,"state"); LocalServer server=null;
-                using (server=new LocalServer(logStateRoot, delegate { return license.Deadline.Remaining; })) {
+                using (var server=new LocalServer(stateRoot, delegate { return license.Deadline.Remaining; })) {
                     Process child=null;
                     try {
                         bool ready=false;
@@ -307,10 +306,10 @@ namespace COTwinBot {
                             string detail=failureDetail!=null?"package_rejected: "+failureDetail:child==null?"process_not_started":child.HasExited?"exit="+ProcessDiagnostics.ExitCode(child.ExitCode):"startup_timeout_seconds=45";
                             ProcessDiagnostics.Write(stateRoot,"supervisor","startup_failed version="+selected+" "+detail);
                             server.StopChildren(); if (child!=null && !child.HasExited) { try { child.Kill(); child.WaitForExit(2000); } catch {} }
-                            // Falls back at most once (firstAttempt becomes true), and only to a
+                            // Falls back at most once (fellBack becomes true), and only to a
                             // different previous version that meets the minimum while the session
                             // is still valid.
-                            if (!firstAttempt && previous!=selected && State.Compatible(previous,minimum) && license.Deadline.Remaining>0) { selected=previous; firstAttempt=true; continue; }
+                            if (!fellBack && previous!=selected && State.Compatible(previous,minimum) && license.Deadline.Remaining>0) { selected=previous; fellBack=true; continue; }
                             throw new InvalidOperationException("Bot startup was not confirmed. "+detail+". Logs: "+Path.Combine(stateRoot,"logs"));
                         }
                         // Committed only after startup is confirmed; no previous is recorded when
@@ -329,7 +328,7 @@ namespace COTwinBot {
                         if (child.HasExited && child.ExitCode!=0) {
                             // No deadline check is needed here, since an expired session already
                             // threw above.
-                            if (!firstAttempt && previous!=selected && State.Compatible(previous,minimum)) { selected=previous; firstAttempt=true; continue; }
+                            if (!fellBack && previous!=selected && State.Compatible(previous,minimum)) { selected=previous; fellBack=true; continue; }
                             throw new InvalidOperationException("Bot exited with an error. Version "+selected+", code "+ProcessDiagnostics.ExitCode(child.ExitCode)+". Logs: "+Path.Combine(stateRoot,"logs"));
                         }
                         Status("Bot closed. Shutting down CO TwinBot.",false,false,-1);
