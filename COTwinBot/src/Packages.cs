@@ -47,13 +47,11 @@ public sealed class Artifact {
       Id = Json.Str(artifact, "id"); Guid guid;
       if (!Guid.TryParse(Id, out guid) || Json.Str(artifact, "file_name") != FileName || Json.Str(artifact, "sha256") != Hash || Json.Int(artifact, "size_bytes") != Size) throw new InvalidDataException("Inconsistent external metadata.");
     }
-    {
-      // Only the canonical manifest is signed. The outer fields are trusted only through the
-      // equality checks above.
-      var bytes = Encoding.UTF8.GetBytes(Json.Canonical(m));
-      if (!Verify(bytes, Convert.FromBase64String(Json.Str(artifact, "signature")), trustedKey))
-        throw new InvalidDataException("Invalid Ed25519 signature.");
-    }
+    // Only the canonical manifest is signed. The outer fields are trusted only through the
+    // equality checks above.
+    var bytes = Encoding.UTF8.GetBytes(Json.Canonical(m));
+    if (!Verify(bytes, Convert.FromBase64String(Json.Str(artifact, "signature")), trustedKey))
+      throw new InvalidDataException("Invalid Ed25519 signature.");
   }
   public void VerifyFile(string path) {
     using (var f = File.OpenRead(path)) using (var sha = SHA256.Create()) {
@@ -82,15 +80,15 @@ public static class Packages {
         || Json.Int(auth, "size_bytes") != artifact.Size || Json.Int(auth, "expires_in_seconds") <= 0) throw new InvalidDataException("Invalid download authorization.");
       using (var client = new HttpClient(handler())) using (var cancel = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(30))) {
         client.Timeout = TimeSpan.FromSeconds(30);
-        using (var http = client.GetAsync(u, HttpCompletionOption.ResponseHeadersRead, cancel.Token).GetAwaiter().GetResult()) {
+        using (var response = client.GetAsync(u, HttpCompletionOption.ResponseHeadersRead, cancel.Token).GetAwaiter().GetResult()) {
           // A 403 on the first attempt requests a fresh authorization. A second 403 fails as
           // unavailable.
-          if (http.StatusCode == System.Net.HttpStatusCode.Forbidden && attempt == 0) continue;
-          if (!http.IsSuccessStatusCode) throw new IOException("Download unavailable.");
+          if (response.StatusCode == System.Net.HttpStatusCode.Forbidden && attempt == 0) continue;
+          if (!response.IsSuccessStatusCode) throw new IOException("Download unavailable.");
           // Content-Length may be absent, and then only the counted bytes and the hash are
           // checked.
-          if (http.Content.Headers.ContentLength.HasValue && http.Content.Headers.ContentLength.Value != artifact.Size) throw new InvalidDataException("HTTP size mismatch.");
-          using (var source = http.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
+          if (response.Content.Headers.ContentLength.HasValue && response.Content.Headers.ContentLength.Value != artifact.Size) throw new InvalidDataException("HTTP size mismatch.");
+          using (var source = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
           using (var target = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None))
           using (var sha = SHA256.Create()) {
             var buf = new byte[131072]; long total = 0; int last = -1;
